@@ -1,8 +1,11 @@
+using System;
+
 internal static class Cfg
 {
-    public const string BASE     = "http://patch-server.example:8642/patch/win/";
-    public const string MANIFEST = "http://patch-server.example:8642/patch/win/manifest.txt";
-    public const string FILES    = "http://patch-server.example:8642/patch/win/files/";
+    // sunucu adresi: PATCH_BASE ortam degiskeni varsa o, yoksa varsayilan
+    public static readonly string BASE     = Environment.GetEnvironmentVariable("PATCH_BASE") ?? "http://patch-server.example:8642/patch/win/";
+    public static readonly string MANIFEST = BASE + "manifest.txt";
+    public static readonly string FILES    = BASE + "files/";
     public const string CACHE    = "patch.cache";
     public const string DIR      = "Lorleza";
     public const string GAMEPFX  = "Game";
