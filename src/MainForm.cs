@@ -125,7 +125,9 @@ public class MainForm : Form
     static string MapRel(string rel)
     {
         string prefix = "Game" + Path.DirectorySeparatorChar;
-        if (rel.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+        // guvenlik: kok yol ya da .. ile oyun klasoru disina cikan kayit alinmaz
+        if (rel.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
+            && !Path.IsPathRooted(rel.Substring(prefix.Length)) && Array.IndexOf(rel.Split(Path.DirectorySeparatorChar), "..") < 0)
             return rel.Substring(prefix.Length);
         return null;
     }
@@ -395,6 +397,8 @@ public class MainForm : Form
                             }
                         }
                         done += got;
+                        // boyut ve SHA-1 manifestle tutmazsa kurulmaz (self-update dahil)
+                        if (got != e.Size || Sha1Of(part) != e.Sha) { File.Delete(part); throw new Exception("boyut/SHA-1 tutmuyor"); }
                         if (File.Exists(path)) File.Delete(path);
                         File.Move(part, path);
                         if (self) launcherUpdated = true; else

@@ -186,12 +186,14 @@ public class LauncherTests : IDisposable
     [Fact]
     public void ManifestRules()
     {
-        string url = Serve(Head(G3, new string('0', 40) + "|5|" + Cfg.GAMEPFX + "/missing.dat"),
+        // eskimis satir: level0 icin yanlis SHA-1, dogrusu sunucunun kendi satirinda
+        string url = Serve(Head(G3, new string('0', 40) + "|5|" + Cfg.GAMEPFX + "/missing.dat", new string('0', 40) + "|4|" + DATA),
             EXE, "*", DATA, "veri", "Other/x.txt", "disarida");
         Assert.Equal(0, Run(url, false));
         Assert.Equal(_base, Started(_base));
-        Assert.Contains("manifest: kayit=3", Log());
+        Assert.Contains("manifest: kayit=4", Log());
         Assert.Contains("INDIRME HATA missing.dat", Log());
+        Assert.Contains("INDIRME HATA Game_Data/level0 : boyut/SHA-1 tutmuyor", Log());
         Assert.False(File.Exists(Path.Combine(_base, "missing.dat")));
         Assert.Equal(new string[] { Path.Combine(_srv, "files", "Other", "x.txt") }, Directory.GetFiles(_root, "x.txt", SearchOption.AllDirectories));
         Assert.Equal(new string[] { Path.Combine(_app, Self) }, Directory.GetFiles(_app));
