@@ -124,7 +124,7 @@ public class MainForm : Form
 
     static string MapRel(string rel)
     {
-        string prefix = "Game" + Path.DirectorySeparatorChar;
+        string prefix = Cfg.GAMEPFX + Path.DirectorySeparatorChar;
         // guvenlik: kok yol ya da .. ile oyun klasoru disina cikan kayit alinmaz
         if (rel.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
             && !Path.IsPathRooted(rel.Substring(prefix.Length)) && Array.IndexOf(rel.Split(Path.DirectorySeparatorChar), "..") < 0)
@@ -146,7 +146,7 @@ public class MainForm : Form
             // ---- ESKI DUZEN -> Lorleza\ DONUSTURME
             try
             {
-                string oldDir = Path.Combine(_exeDir, "Game");
+                string oldDir = Path.Combine(_exeDir, Cfg.GAMEPFX);
                 if (!Directory.Exists(_base) && Directory.Exists(oldDir))
                 {
                     try
@@ -162,7 +162,7 @@ public class MainForm : Form
                 try { if (!Directory.Exists(_base)) Directory.CreateDirectory(_base); } catch { }
 
                 // eski surumlerin artiklari
-                foreach (string junk in new[] { "patch.cache", "patch.log", "M2Launcher.exe", "Lorleza_yeni.exe" })
+                foreach (string junk in new[] { Cfg.CACHE, "patch.log", "M2Launcher.exe", "Lorleza_yeni.exe" })
                     if (!string.Equals(junk, _self, StringComparison.OrdinalIgnoreCase))
                     { string f = Path.Combine(_exeDir, junk); if (File.Exists(f)) File.Delete(f); }
 
