@@ -80,8 +80,8 @@ public class MainForm : Form
         {
             BeginInvoke((MethodInvoker)delegate
             {
-                int v = (int)(p * 1000);
-                if (v < 0) v = 0; if (v > 1000) v = 1000;
+                int v = (int)(p * _bar.Maximum);
+                if (v < 0) v = 0; if (v > _bar.Maximum) v = _bar.Maximum;
                 _bar.Value = v;
             });
         }
