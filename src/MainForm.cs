@@ -200,10 +200,9 @@ public class MainForm : Form
                 return false;
             };
 
-            string[] mlines = manifest.Replace("\r", "").Split('\n');
-            foreach (string raw0 in mlines)
+            foreach (string raw in manifest.Replace("\r", "").Split('\n'))
             {
-                string ln = raw0.Trim();
+                string ln = raw.Trim();
                 if (ln.Length == 0) continue;
                 if (ln[0] == '#')
                 {
@@ -369,8 +368,7 @@ public class MainForm : Form
                     Ent e = need[i];
                     try
                     {
-                        bool self = e.Self;
-                        string path = self ? Path.Combine(_exeDir, _self + ".new") : Path.Combine(_base, e.Rel);
+                        string path = e.Self ? Path.Combine(_exeDir, _self + ".new") : Path.Combine(_base, e.Rel);
                         string part = path + ".part";
                         string pdir = Path.GetDirectoryName(path);
                         if (!Directory.Exists(pdir)) Directory.CreateDirectory(pdir);
@@ -401,7 +399,7 @@ public class MainForm : Form
                         if (got != e.Size || Sha1Of(part) != e.Sha) { File.Delete(part); throw new Exception("boyut/SHA-1 tutmuyor"); }
                         if (File.Exists(path)) File.Delete(path);
                         File.Move(part, path);
-                        if (self) launcherUpdated = true; else
+                        if (e.Self) launcherUpdated = true; else
                         {
                             FileInfo fi = new FileInfo(path);
                             cache[e.Rel] = fi.Length + "|" + fi.LastWriteTimeUtc.Ticks + "|" + e.Sha;
@@ -519,8 +517,7 @@ public class MainForm : Form
         try
         {
             // *_Data klasoru olan en mantikli: exe + ayni isimde Data klasoru (yalnizca Lorleza icinde ara)
-            string[] exes = Directory.GetFiles(_base, "*.exe", SearchOption.AllDirectories);
-            foreach (string e in exes)
+            foreach (string e in Directory.GetFiles(_base, "*.exe", SearchOption.AllDirectories))
             {
                 string n = Path.GetFileName(e);
                 if (string.Equals(n, _self, StringComparison.OrdinalIgnoreCase)) continue;
